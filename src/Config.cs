@@ -7,9 +7,9 @@ namespace ElveRo
 {
     public static class Config
     {
-        public const string ServerIp = "connect.gameserver.example";
-        public const int ServerPort = 44405;
-        public const string UpdateUrl = "https://gameserver.example/updates/";
+        public static string ServerIp = "connect.gameserver.example";
+        public static int ServerPort = 44405;
+        public static string UpdateUrl = "https://gameserver.example/updates/";
         public const string PatchFile = "patch.txt";
         
         public const string GameExeName = "main.exe"; 
