@@ -5,6 +5,8 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Windows;
 
 namespace ElveRo
@@ -66,6 +68,11 @@ namespace ElveRo
                                 OnStatusChanged?.Invoke(Localization.Get("LauncherUpdate"));
                                 string tempExe = currentLauncherPath + ".tmp";
                                 await client.DownloadFileTaskAsync(Config.UpdateUrl + "files/" + item.Name, tempExe);
+                                if (GetMD5(tempExe) != item.Hash)
+                                {
+                                    File.Delete(tempExe);
+                                    throw new InvalidDataException("MD5 mismatch: " + item.Name);
+                                }
                                 ApplySelfUpdate(currentLauncherPath, tempExe);
                                 return;
                             }
@@ -158,10 +165,13 @@ namespace ElveRo
             return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
+        [DllImport("kernel32")]
+        private static extern int GetOEMCP();
+
         private void ApplySelfUpdate(string currentExe, string tempExe)
         {
             string scriptContent = $"@echo off\ntimeout /t 1 /nobreak > nul\n:loop\ndel \"{currentExe}\"\nif exist \"{currentExe}\" goto loop\nmove /y \"{tempExe}\" \"{currentExe}\"\nstart \"\" \"{currentExe}\"\ndel \"%~f0\"";
-            File.WriteAllText("update.bat", scriptContent);
+            File.WriteAllText("update.bat", scriptContent, Encoding.GetEncoding(GetOEMCP())); // cmd.exe читає .bat в OEM-кодуванні
             Process.Start(new ProcessStartInfo("update.bat") { CreateNoWindow = true, UseShellExecute = false });
             Application.Current.Shutdown();
         }

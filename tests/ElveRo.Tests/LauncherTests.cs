@@ -123,6 +123,24 @@ namespace ElveRo.Tests
         }
 
         [Fact]
+        public async Task Update_RefusesALauncherWhoseHashDiffersFromThePatchList()
+        {
+            string web = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string launcher = Process.GetCurrentProcess().MainModule.FileName;
+            byte[] announced = { 1 }, served = { 2 };
+            Write(web, "files/" + Path.GetFileName(launcher), served);
+            Write(web, "patch.txt", Encoding.ASCII.GetBytes($"EXE,{Path.GetFileName(launcher)},{Md5(announced)},1\n"));
+            var statuses = new List<string>();
+            var updater = new Updater();
+            updater.OnStatusChanged += statuses.Add;
+            using (ServeUpdates(web, new List<string>()))
+                await Assert.ThrowsAsync<InvalidDataException>(() => updater.CheckAndDownload());
+            Directory.Delete(web, true);
+            Assert.StartsWith("Error: ", statuses.Last());
+            Assert.False(File.Exists(launcher + ".tmp"));
+        }
+
+        [Fact]
         public async Task ServerMonitor_IsOnlineOnlyWhileTheServerListens()
         {
             var server = new TcpListener(IPAddress.Loopback, 0);
